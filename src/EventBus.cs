@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 
 
@@ -153,11 +154,11 @@ namespace Lib
             public void PostEvent(object data)
             {
                 object[] parameters = new object[] { data };
-                // Subscribing or unsubscribing from inside a handler changes this dictionary
-                // mid-loop and throws.
-                foreach (KeyValuePair<object, List<MethodInfo>> kvp in methods)
+                // Delivery walks copies taken at post time, so a handler may subscribe or
+                // unsubscribe; that takes effect from the next event.
+                foreach (KeyValuePair<object, List<MethodInfo>> kvp in methods.ToArray())
                 {
-                    foreach (MethodInfo method in kvp.Value)
+                    foreach (MethodInfo method in kvp.Value.ToArray())
                     {
                         // A handler's exception comes out wrapped in TargetInvocationException and
                         // stops the remaining deliveries.

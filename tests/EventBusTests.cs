@@ -119,6 +119,31 @@ namespace Lib.Tests
             Assert.Empty(anything.Received);
         }
 
+        class JoinEvent { }
+
+        class Joiner
+        {
+            public readonly Recorder<JoinEvent> Newcomer = new Recorder<JoinEvent>();
+
+            [EventBusSubscribe]
+            public void On(JoinEvent e) { EventBus.GetInstance().Register(Newcomer); }
+        }
+
+        [Fact]
+        public void PostEvent_ReachesTheRestWhenAHandlerRegistersAnotherSubscriber()
+        {
+            Joiner joiner = new Joiner();
+            Recorder<JoinEvent> rest = new Recorder<JoinEvent>();
+            bus.Register(joiner);
+            bus.Register(rest);
+            JoinEvent e = new JoinEvent();
+
+            bus.PostEvent(e);
+
+            Assert.Equal(new[] { e }, rest.Received);
+            Assert.Empty(joiner.Newcomer.Received);
+        }
+
         class SharedEvent { }
 
         class TwoMethodSubscriber
