@@ -127,9 +127,7 @@ namespace Lib
 
             public Chain(object key, MethodInfo value)
             {
-                List<MethodInfo> methodInfos = new List<MethodInfo>();
-                methods = new Dictionary<object, List<MethodInfo>> { [key] = methodInfos };
-                methodInfos.Add(value);
+                methods = new Dictionary<object, List<MethodInfo>> { [key] = new List<MethodInfo> { value } };
             }
 
             public void Insert(object key, MethodInfo value)
